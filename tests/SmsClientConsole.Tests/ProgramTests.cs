@@ -64,6 +64,7 @@ namespace SmsClientConsole.Tests
             Assert.True(process.WaitForExit(60_000), "the program did not end after a key was pressed");
 
             var log = string.Concat(Directory.GetFiles(Path.Combine(dir, "Logs")).Select(File.ReadAllText));
+            Directory.Delete(dir, recursive: true);
             return new Run(dir, output.Result, log, process.ExitCode);
         }
 
