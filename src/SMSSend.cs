@@ -80,23 +80,23 @@ namespace SmsClientConsole
                 string encodedMessage = Uri.EscapeDataString(finalMessage);
 
                 // Build GET request URL
-                string url = $"{config.ApiUrl}?dcode={config.Dcode}&subuid={config.User}&pwd={config.Password}" +
-                             $"&sender={config.Sender}&pno=91{data.MobileNumber}&msgtxt={encodedMessage}" +
-                             $"&intflag={config.IntFlag}&msgtype={config.MsgType}&alert={config.Alert}";
+                string url = $"{config.ApiUrl}?dcode={Uri.EscapeDataString(config.Dcode ?? "")}&subuid={Uri.EscapeDataString(config.User)}&pwd={Uri.EscapeDataString(config.Password)}" +
+                             $"&sender={Uri.EscapeDataString(config.Sender)}&pno=91{data.MobileNumber}&msgtxt={encodedMessage}" +
+                             $"&intflag={config.IntFlag}&msgtype={Uri.EscapeDataString(config.MsgType)}&alert={config.Alert}";
 
                 // Append optional language id if provided
                 if (!string.IsNullOrWhiteSpace(config.LangId))
                 {
                     // langid is sent only when set, so the gateway never receives an empty langid
                     // parameter.
-                    url += $"&langid={config.LangId}";
+                    url += $"&langid={Uri.EscapeDataString(config.LangId)}";
                 }
 
                 // Mask password in logs
-                var maskedUrl = url.Replace($"pwd={config.Password}", "pwd=******");
+                var maskedUrl = url.Replace($"pwd={Uri.EscapeDataString(config.Password)}", "pwd=******");
 
-                // Only the pwd value is masked in logs. Only the message text is percent-encoded;
-                // the other values go into the query exactly as configured.
+                // Only the pwd value is masked in logs. The text and the settings' values are
+                // percent-encoded; the number and the two integers go in as they are.
                 _logger.Information($"Request URL: {maskedUrl}");
 
                 var stopwatch = System.Diagnostics.Stopwatch.StartNew();

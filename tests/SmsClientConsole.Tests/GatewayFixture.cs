@@ -11,7 +11,7 @@ namespace SmsClientConsole.Tests
     public sealed class GatewayFixture : IDisposable
     {
         public const string User = "tester";
-        public const string Password = "secret-pw";
+        public const string Password = "secret &#pw";
 
         private readonly Process _process;
         private readonly List<string> _lines = new();
