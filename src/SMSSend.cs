@@ -54,11 +54,15 @@ namespace SmsClientConsole
                 // Build the final message using template
                 string finalMessage = config.MessageTemplate;
 
+                // Remove the placeholders that won't be filled before filling, so braces in the
+                // inserted text stay.
+                finalMessage = Regex.Replace(finalMessage, @"\{.*?\}", m => (m.Value == "{otp}" && !string.IsNullOrEmpty(data.OTP)) || (m.Value == "{message}" && !string.IsNullOrEmpty(data.Message)) ? m.Value : "");
+
                 // Replace placeholders in template
                 if (!string.IsNullOrEmpty(data.OTP))
                 {
                     // Replacement is literal and case-sensitive, so "{OTP}" is not filled and is
-                    // stripped as a leftover placeholder below.
+                    // stripped as a leftover placeholder above.
                     finalMessage = finalMessage.Replace("{otp}", data.OTP);
                 }
 
@@ -67,9 +71,6 @@ namespace SmsClientConsole
                     finalMessage = finalMessage.Replace("{message}", data.Message);
                 }
 
-                // Remove any remaining placeholders
-                finalMessage = Regex.Replace(finalMessage, @"\{.*?\}", "");
-                // Every {...} is removed after filling, including braces inside the inserted text.
                 // Example: "Code {otp} {x}" with OTP 1234 becomes "Code 1234 " and then "Code
                 // 1234".
                 finalMessage = finalMessage.Trim();
