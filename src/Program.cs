@@ -61,7 +61,7 @@ namespace SmsClientConsole
 
                 // Send SMS using the helper class
                 var smsSender = new SMSSend(_configuration);
-                smsSender.SendSmsAsync(smsConfig, messageData);
+                await smsSender.SendSmsAsync(smsConfig, messageData);
 
                 _logger.Information("=== SMS Client Console Application Completed ===");
             }
@@ -75,8 +75,9 @@ namespace SmsClientConsole
             finally
             {
                 // This keeps the console window open, so cleanup runs only after a key is pressed.
+                // With redirected input there is no key to read, so cleanup runs at once.
                 Console.WriteLine("\nPress any key to exit...");
-                Console.ReadKey();
+                if (!Console.IsInputRedirected) Console.ReadKey();
 
                 // Cleanup resources
                 _httpClient?.Dispose();
@@ -99,7 +100,8 @@ namespace SmsClientConsole
             }
 
             // Configure Serilog
-            var logFilePath = Path.Combine(logsDirectory, $"sms_client_{DateTime.Now:yyyyMMdd}.txt");
+            // The rolling sink adds the date, so the base name stays the same every day.
+            var logFilePath = Path.Combine(logsDirectory, "sms_client_.txt");
 
             // Debug is the lowest level enabled, so every entry goes to both the console and the
             // file. The file sink keeps at most 31 rolled files.
@@ -307,6 +309,7 @@ namespace SmsClientConsole
                     return null;
                 }
 
+                data.MobileNumber = mobileNumber;
                 _logger.Information("Message data loaded successfully");
                 return data;
             }
