@@ -2,12 +2,9 @@ using Serilog;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using System.Net.Http.Json;
-using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using System.Net.Http;
 using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 
 namespace SmsClientConsole
 {

@@ -1,13 +1,10 @@
 using System;
 using System.Net.Http;
 using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using System.Threading.Tasks;
 using Serilog;
-using System.Net.Http.Json;
-using System.Text.Json;
 
 namespace SmsClientConsole
 {
